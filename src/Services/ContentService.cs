@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -183,5 +186,59 @@ namespace Perfect_World_Launcher.Services
             if (u.Contains("twitch.tv")) return "Twitch";
             return "Відео";
         }
+
+        /// <summary>Today's events by time. An event is on today when its Date is today; else when
+        /// its Days hold today's number (Monday 1 ... Sunday 7); with neither it is daily.</summary>
+        public static List<TodayEvent> TodayEvents(IEnumerable<LauncherEvent> events, DateTime now)
+        {
+            var list = new List<TodayEvent>();
+            if (events == null) return list;
+            string today = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            int day = ((int)now.DayOfWeek + 6) % 7 + 1;
+            foreach (var e in events)
+            {
+                if (e == null) continue;
+                if (!string.IsNullOrWhiteSpace(e.Date)) { if (e.Date.Trim() != today) continue; }
+                else if (e.Days != null && e.Days.Count > 0 && !e.Days.Contains(day)) continue;
+                DateTime t;
+                // An event without a readable HH:mm time has no place on the schedule.
+                if (!DateTime.TryParseExact((e.Time ?? "").Trim(), "H:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out t)) continue;
+                DateTime start = now.Date + t.TimeOfDay;
+                DateTime end = start.AddMinutes(Math.Max(0, e.Duration));
+                list.Add(new TodayEvent { Event = e, Start = start, Kind = now >= end ? "done" : now >= start ? "live" : "" });
+            }
+            list.Sort((a, b) => a.Start.CompareTo(b.Start));
+            var next = list.FirstOrDefault(x => x.Start > now);
+            if (next != null) next.IsNext = true;
+            return list;
+        }
+
+        /// <summary>The events that start within leadMinutes, are not muted and were not yet
+        /// reminded of today; each one returned is added to <paramref name="reminded"/>.</summary>
+        public static List<TodayEvent> DueReminders(IEnumerable<TodayEvent> today, DateTime now, int leadMinutes,
+            ICollection<string> muted, ISet<string> reminded)
+        {
+            var due = new List<TodayEvent>();
+            foreach (var t in today)
+            {
+                double minutes = (t.Start - now).TotalMinutes;
+                if (minutes < 0 || minutes > leadMinutes) continue;
+                if (muted != null && muted.Contains(t.Event.Key)) continue;
+                if (!reminded.Add(t.Event.Key + "|" + now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))) continue;
+                due.Add(t);
+            }
+            return due;
+        }
+    }
+
+    /// <summary>An event on today's schedule.</summary>
+    internal sealed class TodayEvent
+    {
+        public LauncherEvent Event;
+        public DateTime Start;
+        /// <summary>"done" once the event has ended, "live" while it runs, else empty.</summary>
+        public string Kind;
+        /// <summary>The first event still to come.</summary>
+        public bool IsNext;
     }
 }
