@@ -1,7 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
+using System.Threading;
 using Perfect_World_Launcher.Models;
 using Perfect_World_Launcher.Services;
 using Xunit;
@@ -16,9 +17,15 @@ namespace Launcher.Tests
             string game = TestFiles.NewDir();
             var settings = new LauncherSettings();
             var bat = new BatInfo { Name = "Main", Login = "hero", Password = "p@ss", Role = "Воїн", Emblem = "dragon" };
-            GameLauncher.WriteBat(game, bat, settings);
-
-            BatInfo read = GameLauncher.ReadBats(game).Single();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("uk"); // as App sets it
+            BatInfo read;
+            try
+            {
+                GameLauncher.WriteBat(game, bat, settings);
+                read = GameLauncher.ReadBats(game).Single();
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(new[] { "Main", "hero", "p@ss", "Воїн", "dragon" }, new[] { read.Name, read.Login, read.Password, read.Role, read.Emblem });
             Assert.Contains("cd element", File.ReadAllText(read.Path));
             Assert.Contains("start elementclient.exe " + settings.BatArgs + " user:hero", File.ReadAllText(read.Path));

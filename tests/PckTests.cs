@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -19,6 +20,15 @@ namespace Launcher.Tests
             { @"surfaces\iconset\new.dds", new byte[] { 1, 2, 3 } },
         };
 
+        /// <summary>The second write replaced one entry and added one; the first write's other entry stays.</summary>
+        private static void AssertEntries(int count, Func<string, byte[]> extract)
+        {
+            Assert.Equal(3, count);
+            foreach (var e in Second) Assert.Equal(e.Value, extract(e.Key));
+            foreach (var e in First)
+                if (!Second.ContainsKey(e.Key)) Assert.Equal(e.Value, extract(e.Key));
+        }
+
         [Fact]
         public void Angelica_entries_are_written_replaced_and_read_back()
         {
@@ -28,17 +38,12 @@ namespace Launcher.Tests
             AngelicaPackageWriter.WriteOrReplaceEntries(pck, Second);
 
             using (var pkg = AngelicaPackage.Open(pck))
-            {
-                Assert.Equal(3, pkg.Entries.Count);
-                foreach (var kv in new[] { First, Second })
-                    foreach (var e in kv)
-                    {
-                        if (kv == First && Second.ContainsKey(e.Key)) continue;
-                        AngelicaPackage.AngelicaFileEntry entry;
-                        Assert.True(pkg.TryGetEntry(e.Key, out entry), e.Key);
-                        Assert.Equal(e.Value, pkg.ExtractEntry(entry));
-                    }
-            }
+                AssertEntries(pkg.Entries.Count, name =>
+                {
+                    AngelicaPackage.AngelicaFileEntry entry;
+                    Assert.True(pkg.TryGetEntry(name, out entry), name);
+                    return pkg.ExtractEntry(entry);
+                });
         }
 
         [Fact]
@@ -51,17 +56,12 @@ namespace Launcher.Tests
             ElyPackage.WriteOrReplaceEntries(pck, Second, null);
 
             using (var pkg = ElyPackage.Open(pck))
-            {
-                Assert.Equal(3, pkg.Entries.Count);
-                foreach (var kv in new[] { First, Second })
-                    foreach (var e in kv)
-                    {
-                        if (kv == First && Second.ContainsKey(e.Key)) continue;
-                        ElyPackage.Entry entry;
-                        Assert.True(pkg.TryGetEntry(e.Key, out entry), e.Key);
-                        Assert.Equal(e.Value, pkg.Extract(entry));
-                    }
-            }
+                AssertEntries(pkg.Entries.Count, name =>
+                {
+                    ElyPackage.Entry entry;
+                    Assert.True(pkg.TryGetEntry(name, out entry), name);
+                    return pkg.Extract(entry);
+                });
             Assert.False(File.Exists(pck + ".elybak"));
         }
     }

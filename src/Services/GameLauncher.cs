@@ -20,6 +20,12 @@ namespace Perfect_World_Launcher.Services
         private const string ClientDir = "element";
         private const string EmblemTag = "rem emblem:";
 
+        /// <summary>cmd reads a .bat in the OEM code page of the culture (866 for Ukrainian).</summary>
+        private static Encoding BatEncoding
+        {
+            get { return Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage); }
+        }
+
         /// <summary>The arguments with the client's startbypatcher and console:1 present (the
         /// console is what Unfreeze types into).</summary>
         public static string EnsureClientArgs(string args)
@@ -41,7 +47,7 @@ namespace Perfect_World_Launcher.Services
             foreach (string path in Directory.GetFiles(gameDir, "*.bat").OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
             {
                 var bat = new BatInfo { Path = path, Name = Path.GetFileNameWithoutExtension(path) };
-                foreach (string raw in File.ReadAllLines(path, Encoding.Default))
+                foreach (string raw in File.ReadAllLines(path, BatEncoding))
                 {
                     string line = raw.Trim();
                     if (line.StartsWith(EmblemTag, StringComparison.OrdinalIgnoreCase))
@@ -76,7 +82,7 @@ namespace Perfect_World_Launcher.Services
             if (!string.IsNullOrEmpty(bat.Password)) sb.Append(" pwd:").Append(bat.Password);
             if (!string.IsNullOrEmpty(bat.Role)) sb.Append(" role:").Append(bat.Role);
             sb.Append("\r\n");
-            File.WriteAllText(path, sb.ToString(), Encoding.Default);
+            File.WriteAllText(path, sb.ToString(), BatEncoding);
             if (!string.IsNullOrEmpty(bat.Path) && !string.Equals(Path.GetFullPath(bat.Path), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
                 DeleteBat(bat.Path);
             bat.Path = path;

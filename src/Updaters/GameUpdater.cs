@@ -16,19 +16,7 @@ namespace Perfect_World_Launcher.Updaters
     /// </summary>
     internal static class GameUpdater
     {
-        private static readonly HttpClient _http = CreateClient();
-
-        private static HttpClient CreateClient()
-        {
-            var c = new HttpClient(new HttpClientHandler
-            {
-                AllowAutoRedirect = true,
-                AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
-            });
-            c.Timeout = TimeSpan.FromSeconds(20);
-            c.DefaultRequestHeaders.UserAgent.ParseAdd("PerfectWorldLauncher/1.0");
-            return c;
-        }
+        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
         /// <summary>The manifest, or null when there is no address; a failed request throws.</summary>
         public static async Task<Manifest> FetchManifestAsync(string manifestUrl)
