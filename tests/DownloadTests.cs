@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using Perfect_World_Launcher.Download;
+using Perfect_World_Launcher.Models;
 using Perfect_World_Launcher.Pck;
 using Perfect_World_Launcher.Storage;
 using Xunit;
@@ -31,6 +32,8 @@ namespace Launcher.Tests
                 server.Add("unpacked.gz", gz);
                 server.Add("a.bin", angelica);
                 server.Add("e.bin", ely);
+                DownloadProgress last = null;
+                dm.ProgressChanged += p => last = p;
                 dm.InstallRoot = game;
                 dm.VerifyCache = new VerifyCache();
                 dm.AddItem(server.Url + "plain.txt", Path.Combine(game, "plain.txt"), plain.Length, TestFiles.Sha(plain));
@@ -42,6 +45,9 @@ namespace Launcher.Tests
                     Path.Combine("element", "surfaces.pck"), @"surfaces\e.bin");
 
                 Assert.True(await dm.StartAsync());
+                Assert.Equal(plain.Length + gz.Length + angelica.Length + ely.Length, last.TotalBytes);
+                Assert.Equal(last.TotalBytes, last.DownloadedBytes);
+                Assert.Equal(4, last.FilesCompleted);
             }
 
             Assert.Equal(plain, File.ReadAllBytes(Path.Combine(game, "plain.txt")));
