@@ -319,7 +319,8 @@ namespace Perfect_World_Launcher
             {
                 StatusText.Text = "Перевірка оновлень…";
                 Manifest manifest = await GameUpdater.FetchManifestAsync(url);
-                ShowVersion(await UpdateNumbers.FetchAsync(url));
+                Dictionary<string, int> revisions = await UpdateNumbers.FetchAsync(url);
+                ShowVersion(revisions);
 
                 if (manifest != null && manifest.Launcher != null)
                 {
@@ -337,7 +338,7 @@ namespace Perfect_World_Launcher
                     PauseButton.Visibility = Visibility.Visible;
                     bool ok = await GameUpdater.RunAsync(manifest, url, GameDir, _downloads, fileCheck);
                     StatusText.Text = ok ? "Гра оновлена" : _paused ? "Оновлення на паузі" : "Оновлення не завершено, подробиці в журналі";
-                    ShowVersion(await UpdateNumbers.FetchAsync(url));
+                    ShowVersion(revisions);
                 }
 
                 IconPackUpdater.BaseUrl = _content.ClanIconsUrl;

@@ -4,8 +4,8 @@ namespace Perfect_World_Launcher.Diagnostics
 {
     internal static class GameProcessDetector
     {
-        const string ClientProcessName = "elementclient";
-        const string ClientProcessName64 = "elementclient_64";
+        internal const string ClientProcessName = "elementclient";
+        internal const string ClientProcessName64 = "elementclient_64";
 
         // 32- і 64-бітний клієнт — дві окремі назви процесу.
         public static bool IsGameRunning()

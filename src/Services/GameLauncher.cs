@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Perfect_World_Launcher.Diagnostics;
 using Perfect_World_Launcher.Models;
 
 namespace Perfect_World_Launcher.Services
@@ -142,7 +143,7 @@ namespace Perfect_World_Launcher.Services
         public static void Unfreeze(string consoleKey, string command)
         {
             Keys key = ParseKey(consoleKey);
-            foreach (string name in new[] { "elementclient", "elementclient_64" })
+            foreach (string name in new[] { GameProcessDetector.ClientProcessName, GameProcessDetector.ClientProcessName64 })
             {
                 foreach (Process p in Process.GetProcessesByName(name))
                 {
