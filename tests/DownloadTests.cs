@@ -67,6 +67,28 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public async Task A_file_without_a_size_comes_whole_and_a_cut_download_without_ranges_starts_over()
+        {
+            string game = TestFiles.NewDir();
+            byte[] small = Encoding.UTF8.GetBytes("no size given anywhere");
+            var big = new byte[1536 * 1024];
+            new System.Random(7).NextBytes(big);
+            using (var server = new LoopbackServer { NoLengthOnHead = true })
+            using (var dm = new DownloadManager())
+            {
+                server.Add("small.txt", small);
+                server.Add("big.bin", big);
+                server.CutOnce("big.bin", 600 * 1024);
+                dm.InstallRoot = game;
+                dm.AddItem(server.Url + "small.txt", Path.Combine(game, "small.txt"), sha256: TestFiles.Sha(small));
+                dm.AddItem(server.Url + "big.bin", Path.Combine(game, "big.bin"), big.Length);
+                Assert.True(await dm.StartAsync());
+            }
+            Assert.Equal(small, File.ReadAllBytes(Path.Combine(game, "small.txt")));
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(game, "big.bin")));
+        }
+
+        [Fact]
         public async Task A_wrong_sha256_leaves_the_job_unsuccessful()
         {
             string game = TestFiles.NewDir();

@@ -19,6 +19,13 @@ namespace Launcher.Tests
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
         private readonly string _root;
         private int _gets;
+        private string _cutPath;
+        private int _cutAfter;
+
+        /// <summary>HEAD answers carry no Content-Length.</summary>
+        public bool NoLengthOnHead { get; set; }
+        /// <summary>The next GET of the path without a Range header is cut off after so many bytes.</summary>
+        public void CutOnce(string path, int after) { lock (_files) { _cutPath = path; _cutAfter = after; } }
 
         public string Url { get; private set; }
         public int Gets { get { return Volatile.Read(ref _gets); } }
@@ -55,10 +62,22 @@ namespace Launcher.Tests
                     if (data == null) ctx.Response.StatusCode = 404;
                     else
                     {
-                        ctx.Response.ContentLength64 = data.Length;
+                        if (!NoLengthOnHead || ctx.Request.HttpMethod != "HEAD") ctx.Response.ContentLength64 = data.Length;
+                        else ctx.Response.KeepAlive = false;
                         if (ctx.Request.HttpMethod == "GET")
                         {
                             Interlocked.Increment(ref _gets);
+                            int cut = 0;
+                            lock (_files)
+                                if (path == _cutPath && ctx.Request.Headers["Range"] == null) { cut = _cutAfter; _cutPath = null; }
+                            if (cut > 0)
+                            {
+                                ctx.Response.OutputStream.Write(data, 0, cut);
+                                ctx.Response.OutputStream.Flush();
+                                Thread.Sleep(200);
+                                ctx.Response.Abort();
+                                continue;
+                            }
                             ctx.Response.OutputStream.Write(data, 0, data.Length);
                         }
                     }

@@ -46,6 +46,8 @@ namespace Perfect_World_Launcher.Models
 
         // Not persisted.
         public bool SizeAccounted { get; set; }
+        /// <summary>Bytes this item has added to the downloaded total in this run.</summary>
+        public long BytesCounted { get; set; }
 
         public DownloadItem()
         {
