@@ -44,6 +44,16 @@ namespace Launcher.Tests
                     Assert.True(pkg.TryGetEntry(name, out entry), name);
                     return pkg.ExtractEntry(entry);
                 });
+
+            // Two spellings of one path: the later payload is written and verified.
+            AngelicaPackageWriter.WriteOrReplaceEntries(pck, new Dictionary<string, byte[]>
+                { { "surfaces/iconset/new.dds", new byte[] { 9 } }, { @"surfaces\iconset\new.dds", new byte[] { 8, 8 } } });
+            using (var pkg = AngelicaPackage.Open(pck))
+            {
+                AngelicaPackage.AngelicaFileEntry entry;
+                Assert.True(pkg.TryGetEntry(@"surfaces\iconset\new.dds", out entry));
+                Assert.Equal(new byte[] { 8, 8 }, pkg.ExtractEntry(entry));
+            }
         }
 
         [Fact]

@@ -834,7 +834,8 @@ namespace Perfect_World_Launcher.Pck
             // primary and is not empty.
             if (!string.IsNullOrEmpty(secondaryPath) && File.Exists(secondaryPath) && new FileInfo(secondaryPath).Length > 0)
             {
-                _secondary = PackagePart.Open(secondaryPath);
+                try { _secondary = PackagePart.Open(secondaryPath); }
+                catch { _primary.Dispose(); throw; }
             }
         }
 

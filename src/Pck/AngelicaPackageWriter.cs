@@ -362,6 +362,7 @@ namespace Perfect_World_Launcher.Pck
 
             bool verified = false;
             bool producedSplit = false;
+            bool restoreTried = false;
             try
             {
                 // openExisting computes the logical length from the .pkx if one is present, which
@@ -475,6 +476,7 @@ namespace Perfect_World_Launcher.Pck
                 }
                 catch (Exception vex)
                 {
+                    restoreTried = true;
                     try { RestoreFromDirBak(dirBakPath, pckPath, pkxPath, log); }
                     catch (Exception ex2)
                     {
@@ -487,6 +489,17 @@ namespace Perfect_World_Launcher.Pck
                 }
 
                 verified = true;
+            }
+            catch (Exception wex) when (!restoreTried)
+            {
+                // A failure while rewriting restores the truncated archive from the backup too.
+                try { RestoreFromDirBak(dirBakPath, pckPath, pkxPath, log); }
+                catch (Exception ex2)
+                {
+                    throw new InvalidDataException("Pck rewrite failed for '" + Path.GetFileName(pckPath) +
+                        "' AND rollback failed (" + ex2.Message + "): " + wex.Message, wex);
+                }
+                throw;
             }
             finally
             {
@@ -533,6 +546,7 @@ namespace Perfect_World_Launcher.Pck
             bool fileXor = (header.Flags & 0x0020) != 0;
 
             var outDir = new List<AngelicaPackage.AngelicaFileEntry>(existing.Count + requested.Count);
+            bool primarySwapped = false;
             try
             {
                 bool producedSplit;
@@ -604,10 +618,9 @@ namespace Perfect_World_Launcher.Pck
                 string bakPath = pckPath + ".compactbak";
                 try { if (File.Exists(bakPath)) File.Delete(bakPath); } catch { }
                 // File.Replace swaps the primary in with a single call. The .pkx is swapped
-                // separately afterwards, so a failure between the two steps leaves a new primary
-                // beside an old secondary.
+                // separately afterwards; a failure there puts the old primary back from the bak.
                 File.Replace(compactPath, pckPath, bakPath);
-                try { if (File.Exists(bakPath)) File.Delete(bakPath); } catch { }
+                primarySwapped = true;
 
                 if (!string.IsNullOrEmpty(pkxPath))
                 {
@@ -633,10 +646,11 @@ namespace Perfect_World_Launcher.Pck
                         // secondary file.
                         if (File.Exists(pkxPath))
                         {
-                            try { File.Delete(pkxPath); } catch { }
+                            File.Delete(pkxPath);
                         }
                     }
                 }
+                try { if (File.Exists(bakPath)) File.Delete(bakPath); } catch { }
 
                 if (log != null)
                     log("Compacted " + Path.GetFileName(pckPath)
@@ -645,8 +659,13 @@ namespace Perfect_World_Launcher.Pck
             }
             catch
             {
-                // Any failure removes the partial .compact files. The live archive has not been
-                // touched unless a swap already succeeded.
+                // Any failure removes the partial .compact files. A swapped primary is put back from
+                // its bak, so the old primary stays beside the old secondary.
+                if (primarySwapped)
+                {
+                    try { File.Copy(pckPath + ".compactbak", pckPath, true); File.Delete(pckPath + ".compactbak"); } catch { }
+                    try { if (!File.Exists(pkxPath) && File.Exists(pkxPath + ".compactbak")) File.Move(pkxPath + ".compactbak", pkxPath); } catch { }
+                }
                 try { if (File.Exists(compactPath)) File.Delete(compactPath); } catch { }
                 if (compactPkx != null)
                 {
@@ -694,7 +713,9 @@ namespace Perfect_World_Launcher.Pck
             }
             catch (Exception ex)
             {
+                // The .dirbak is the only good copy of the old tail, so nothing may be written over it.
                 if (log != null) log("Warning: failed to recover " + Path.GetFileName(pckPath) + " from .dirbak: " + ex.Message);
+                throw;
             }
         }
 
@@ -869,7 +890,10 @@ namespace Perfect_World_Launcher.Pck
             using (AngelicaPackage pkg = OpenAngelicaWithRetry(pckPath))
             {
                 int verified = 0;
-                foreach (KeyValuePair<string, byte[]> kv in entries)
+                // Keys that normalize to one path were written once, with the later payload.
+                var latest = new Dictionary<string, KeyValuePair<string, byte[]>>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, byte[]> kv in entries) latest[AngelicaPackage.NormalizeLookupPath(kv.Key)] = kv;
+                foreach (KeyValuePair<string, byte[]> kv in latest.Values)
                 {
                     string key = AngelicaPackage.NormalizeLookupPath(kv.Key);
                     if (string.IsNullOrEmpty(key)) continue;
@@ -1105,7 +1129,10 @@ namespace Perfect_World_Launcher.Pck
                 {
                     _primary = OpenWithShareRetry(primaryPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                     if (!string.IsNullOrEmpty(secondaryPath) && File.Exists(secondaryPath))
-                        _secondary = OpenWithShareRetry(secondaryPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    {
+                        try { _secondary = OpenWithShareRetry(secondaryPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None); }
+                        catch { _primary.Dispose(); throw; }
+                    }
                     // An existing .pkx means the primary is treated as full, whatever its actual
                     // size.
                     _logicalLen = _secondary != null

@@ -310,9 +310,9 @@ namespace Perfect_World_Launcher.Pck
                 p._io.Write(0, safe);
                 p._io.Flush();
             }
-            // The journal is deleted only after Flush; if deletion fails, the next run rolls the
-            // finished update back to the previous state.
-            try { File.Delete(journal); } catch { }
+            // The journal is deleted only after Flush. A failed deletion is reported, since the next
+            // run would roll the finished update back to the previous state.
+            File.Delete(journal);
             if (log != null) log(string.Format("Pck(ely) {0}: записано {1} файл(ов).", Path.GetFileName(pckPath), files.Count));
         }
 
@@ -371,8 +371,14 @@ namespace Perfect_World_Launcher.Pck
                 _a = new FileStream(pckPath, FileMode.Open,
                     write ? FileAccess.ReadWrite : FileAccess.Read, write ? FileShare.Read : FileShare.ReadWrite, 1 << 16);
                 if (File.Exists(_pkxPath))
-                    _b = new FileStream(_pkxPath, FileMode.Open,
-                        write ? FileAccess.ReadWrite : FileAccess.Read, write ? FileShare.Read : FileShare.ReadWrite, 1 << 16);
+                {
+                    try
+                    {
+                        _b = new FileStream(_pkxPath, FileMode.Open,
+                            write ? FileAccess.ReadWrite : FileAccess.Read, write ? FileShare.Read : FileShare.ReadWrite, 1 << 16);
+                    }
+                    catch { _a.Dispose(); throw; }
+                }
             }
 
             /// <summary>
