@@ -165,10 +165,10 @@ namespace Launcher.Tests
             var b = new byte[12 + ElyPackage.HeaderSize + 8];
             Put(b, 0, ElyPackage.SafeTag);
             Put(b, 4, (uint)b.Length);
-            Put(b, 12, ElyPackage.G0);
+            Put(b, 12, ElyPackage.GuardByte0);
             Put(b, 16, ElyPackage.Version);
             Array.Copy(BitConverter.GetBytes(12UL ^ ElyPackage.Mask64), 0, b, 20, 8);
-            Put(b, 12 + 272, ElyPackage.G1);
+            Put(b, 12 + 272, ElyPackage.GuardByte1);
             Put(b, b.Length - 4, ElyPackage.Version);
             File.WriteAllBytes(path, b);
         }

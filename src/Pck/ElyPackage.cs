@@ -13,9 +13,9 @@ namespace Perfect_World_Launcher.Pck
         /// <summary>Сейф-запись, сообщающая верхний предел файла.</summary>
         public const uint SafeTag = 0x4DCA23EFu;
         /// <summary>Сигнатура начала заголовка.</summary>
-        public const uint G0 = 0xFDFDFEEEu;
+        public const uint GuardByte0 = 0xFDFDFEEEu;
         /// <summary>Сигнатура конца заголовка.</summary>
-        public const uint G1 = 0xF00DBEEFu;
+        public const uint GuardByte1 = 0xF00DBEEFu;
         public const uint Mask = unchecked((uint)-1466731422);  // 0xA8937462
         public const uint Check = 0x59374231u;
         public const ulong Mask64 = 0xFFFFFFFFA8937462UL;
@@ -76,7 +76,7 @@ namespace Perfect_World_Launcher.Pck
                     // 300 is a minimum plausible end: header, tail and the safe record.
                     if (end < 300 || end > io.Length) return false;
                     if (BitConverter.ToUInt32(io.Read(end - 8, 8), 4) != Version) return false;
-                    return BitConverter.ToUInt32(io.Read(end - 8 - HeaderSize, 8), 0) == G0;
+                    return BitConverter.ToUInt32(io.Read(end - 8 - HeaderSize, 8), 0) == GuardByte0;
                 }
             }
             catch { return false; }
@@ -115,11 +115,11 @@ namespace Perfect_World_Launcher.Pck
             uint ver = BitConverter.ToUInt32(tail, 4);
             if (ver != Version)
                 throw new InvalidDataException("Не тот формат пакета (версия " +
-                    BitConverter.ToUInt32(tail, 4).ToString("x") + ")");
+                    ver.ToString("x") + ")");
 
             byte[] head = _io.Read(End - 8 - HeaderSize, HeaderSize);
             uint sig = BitConverter.ToUInt32(head, 0);
-            if (sig != G0)
+            if (sig != GuardByte0)
                 throw new InvalidDataException("Испорчен заголовок пакета");
 
             long key = unchecked((long)BitConverter.ToUInt64(head, 8));
@@ -283,14 +283,14 @@ namespace Perfect_World_Launcher.Pck
                     byte[] filler = new byte[NameSize - 8];
                     byte[] copyr = Encoding.ASCII.GetBytes("Angelica File Package, Perfect World Co. Ltd. 2002~2008. All Rights Reserved. ");
                     Buffer.BlockCopy(copyr, 0, filler, 0, Math.Min(copyr.Length, filler.Length));
-                    bw.Write(G0);
+                    bw.Write(GuardByte0);
                     bw.Write(Version);
                     // The index offset is stored XORed with Mask64; for example an offset of 0x100
                     // is written as 0xFFFFFFFFA8937562.
                     bw.Write((ulong)(newIndexOffset ^ unchecked((long)Mask64)));
                     bw.Write((uint)0);
                     bw.Write(filler);
-                    bw.Write(G1);
+                    bw.Write(GuardByte1);
                     bw.Write(0);
                     // These last 8 bytes (entry count, then version) are what ReadIndex reads at
                     // End - 8.
@@ -362,29 +362,29 @@ namespace Perfect_World_Launcher.Pck
         {
             readonly string _pkxPath;
             readonly bool _write;
-            FileStream _a, _b;
+            FileStream _pck, _pkx;
 
             public Logical(string pckPath, bool write)
             {
                 _write = write;
                 _pkxPath = Path.ChangeExtension(pckPath, ".pkx");
-                _a = new FileStream(pckPath, FileMode.Open,
+                _pck = new FileStream(pckPath, FileMode.Open,
                     write ? FileAccess.ReadWrite : FileAccess.Read, write ? FileShare.Read : FileShare.ReadWrite, 1 << 16);
                 if (File.Exists(_pkxPath))
                 {
                     try
                     {
-                        _b = new FileStream(_pkxPath, FileMode.Open,
+                        _pkx = new FileStream(_pkxPath, FileMode.Open,
                             write ? FileAccess.ReadWrite : FileAccess.Read, write ? FileShare.Read : FileShare.ReadWrite, 1 << 16);
                     }
-                    catch { _a.Dispose(); throw; }
+                    catch { _pck.Dispose(); throw; }
                 }
             }
 
             /// <summary>
             /// With a .pkx present, the .pck is taken to be exactly MaxPrimary bytes long.
             /// </summary>
-            public long Length { get { return _b == null ? _a.Length : MaxPrimary + _b.Length; } }
+            public long Length { get { return _pkx == null ? _pck.Length : MaxPrimary + _pkx.Length; } }
 
             public byte[] Read(long off, int n)
             {
@@ -396,8 +396,8 @@ namespace Perfect_World_Launcher.Pck
                     FileStream fs; long inPos; long avail;
                     // Without a .pkx every offset is read from the .pck; otherwise a read may not
                     // cross MaxPrimary within one chunk.
-                    if (abs < MaxPrimary || _b == null) { fs = _a; inPos = abs; avail = _b == null ? long.MaxValue : MaxPrimary - abs; }
-                    else { fs = _b; inPos = abs - MaxPrimary; avail = long.MaxValue; }
+                    if (abs < MaxPrimary || _pkx == null) { fs = _pck; inPos = abs; avail = _pkx == null ? long.MaxValue : MaxPrimary - abs; }
+                    else { fs = _pkx; inPos = abs - MaxPrimary; avail = long.MaxValue; }
                     fs.Position = inPos;
                     int want = (int)Math.Min(n - done, avail);
                     int got = fs.Read(buf, done, want);
@@ -409,9 +409,9 @@ namespace Perfect_World_Launcher.Pck
 
             FileStream Pkx()
             {
-                if (_b == null)
-                    _b = new FileStream(_pkxPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1 << 16);
-                return _b;
+                if (_pkx == null)
+                    _pkx = new FileStream(_pkxPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1 << 16);
+                return _pkx;
             }
 
             public void Write(long off, byte[] data)
@@ -423,15 +423,15 @@ namespace Perfect_World_Launcher.Pck
                     if (abs < MaxPrimary)
                     {
                         int inseg = (int)Math.Min(data.Length - done, MaxPrimary - abs);
-                        _a.Position = abs;
-                        _a.Write(data, done, inseg);
+                        _pck.Position = abs;
+                        _pck.Write(data, done, inseg);
                         done += inseg;
                     }
                     else
                     {
                         // The .pck is padded to MaxPrimary so logical offsets in the .pkx start
                         // exactly after it.
-                        if (_a.Length < MaxPrimary) _a.SetLength(MaxPrimary);
+                        if (_pck.Length < MaxPrimary) _pck.SetLength(MaxPrimary);
                         FileStream b = Pkx();
                         b.Position = abs - MaxPrimary;
                         b.Write(data, done, data.Length - done);
@@ -446,31 +446,31 @@ namespace Perfect_World_Launcher.Pck
                 // in the .pck.
                 if (len <= MaxPrimary)
                 {
-                    _a.SetLength(len);
-                    if (_b != null)
+                    _pck.SetLength(len);
+                    if (_pkx != null)
                     {
-                        _b.Dispose(); _b = null;
+                        _pkx.Dispose(); _pkx = null;
                         try { File.Delete(_pkxPath); } catch { }
                     }
                 }
                 else
                 {
-                    if (_a.Length < MaxPrimary) _a.SetLength(MaxPrimary);
+                    if (_pck.Length < MaxPrimary) _pck.SetLength(MaxPrimary);
                     Pkx().SetLength(len - MaxPrimary);
                 }
             }
 
             public void Flush()
             {
-                _a.Flush(true);
-                if (_b != null) _b.Flush(true);
+                _pck.Flush(true);
+                if (_pkx != null) _pkx.Flush(true);
             }
 
             public void Dispose()
             {
-                if (_a != null) _a.Dispose();
-                if (_b != null) _b.Dispose();
-                _a = _b = null;
+                if (_pck != null) _pck.Dispose();
+                if (_pkx != null) _pkx.Dispose();
+                _pck = _pkx = null;
             }
         }
 
