@@ -178,7 +178,7 @@ namespace Perfect_World_Launcher.Pck
                 {
                     last = ex;
                 }
-                try { System.Threading.Thread.Sleep(delays[attempt]); } catch { }
+                try { Thread.Sleep(delays[attempt]); } catch { }
             }
             // After all retries fail, the last original exception is rethrown so the caller sees
             // the real cause.
@@ -205,7 +205,7 @@ namespace Perfect_World_Launcher.Pck
                 {
                     last = ex;
                 }
-                try { System.Threading.Thread.Sleep(delays[attempt]); } catch { }
+                try { Thread.Sleep(delays[attempt]); } catch { }
             }
             if (last is IOException io) throw io;
             if (last is UnauthorizedAccessException ua) throw ua;
@@ -375,8 +375,8 @@ namespace Perfect_World_Launcher.Pck
                     dst.Seek(entryOffset);
 
                     bool encrypted = header.IsEncrypted;
-                    bool dirXor = (header.Flags & 0x0040) != 0;
-                    bool fileXor = (header.Flags & 0x0020) != 0;
+                    bool dirXor = (header.Flags & AngelicaPackage.DirXorFlag) != 0;
+                    bool fileXor = (header.Flags & AngelicaPackage.FileXorFlag) != 0;
 
                     var outDir = new List<AngelicaPackage.AngelicaFileEntry>(existing.Count + requested.Count);
 
@@ -397,7 +397,7 @@ namespace Perfect_World_Launcher.Pck
 
                         // Retained entries keep their offsets, so a payload reaching past
                         // entryOffset would be lost by the truncation above.
-                        if ((long)e.Offset + GetStoredLength(e) > entryOffset)
+                        if (e.Offset + GetStoredLength(e) > entryOffset)
                         {
                             throw new InvalidDataException("Entry '" + e.Path +
                                 "' references data beyond the directory; cannot rewrite this archive.");
@@ -429,13 +429,13 @@ namespace Perfect_World_Launcher.Pck
                     bool keepFullChunk = hasSafeHeader;
                     // Only a retained entry starting below offset 12 could be overwritten by the
                     // marker. Replaced entries are written past entryOffset, so they are skipped.
-                    if (!keepFullChunk && logicalEnd <= (long)uint.MaxValue)
+                    if (!keepFullChunk && logicalEnd <= uint.MaxValue)
                     {
                         bool entryInsideFirstChunk = false;
                         for (int i = 0; i < existing.Count; i++)
                         {
                             if (replaceIdx.ContainsKey(i)) continue;
-                            if ((long)existing[i].Offset < 0xC)
+                            if (existing[i].Offset < HeaderByteLen)
                             {
                                 entryInsideFirstChunk = true;
                                 break;
@@ -446,13 +446,13 @@ namespace Perfect_World_Launcher.Pck
 
                     // The marker stores the logical end as a uint, so archives longer than
                     // uint.MaxValue keep their existing first 12 bytes.
-                    if (keepFullChunk && logicalEnd <= (long)uint.MaxValue)
+                    if (keepFullChunk && logicalEnd <= uint.MaxValue)
                     {
-                        byte[] chunkSeed = new byte[12];
-                        WriteU32(chunkSeed, 0, 0x4DCA23EF);
+                        byte[] chunkSeed = new byte[HeaderByteLen];
+                        WriteU32(chunkSeed, 0, AngelicaPackage.SafeTag1);
                         WriteU32(chunkSeed, 4, checked((uint)logicalEnd));
-                        WriteU32(chunkSeed, 8, 0x56A089B7);
-                        dst.WriteAt(0, chunkSeed, 0, 12);
+                        WriteU32(chunkSeed, 8, AngelicaPackage.SafeTag2);
+                        dst.WriteAt(0, chunkSeed, 0, HeaderByteLen);
                     }
 
                     dst.Flush();
@@ -542,8 +542,8 @@ namespace Perfect_World_Launcher.Pck
             }
 
             bool encrypted = header.IsEncrypted;
-            bool dirXor = (header.Flags & 0x0040) != 0;
-            bool fileXor = (header.Flags & 0x0020) != 0;
+            bool dirXor = (header.Flags & AngelicaPackage.DirXorFlag) != 0;
+            bool fileXor = (header.Flags & AngelicaPackage.FileXorFlag) != 0;
 
             var outDir = new List<AngelicaPackage.AngelicaFileEntry>(existing.Count + requested.Count);
             bool primarySwapped = false;
@@ -555,7 +555,7 @@ namespace Perfect_World_Launcher.Pck
                 {
                     // Payloads start at 12 so the first 12 bytes stay free for the chunk marker
                     // written once the length is known.
-                    dst.Seek(12);
+                    dst.Seek(HeaderByteLen);
                     for (int i = 0; i < existing.Count; i++)
                     {
                         AngelicaPackage.AngelicaFileEntry e = existing[i];
@@ -597,13 +597,13 @@ namespace Perfect_World_Launcher.Pck
                     WriteUInt32LE(dst, header.Version != 0 ? header.Version : layout.Versions[0]);
 
                     long logicalEnd = dst.Position;
-                    if (logicalEnd <= (long)uint.MaxValue)
+                    if (logicalEnd <= uint.MaxValue)
                     {
-                        byte[] chunkSeed = new byte[12];
-                        WriteU32(chunkSeed, 0, 0x4DCA23EF);
+                        byte[] chunkSeed = new byte[HeaderByteLen];
+                        WriteU32(chunkSeed, 0, AngelicaPackage.SafeTag1);
                         WriteU32(chunkSeed, 4, checked((uint)logicalEnd));
-                        WriteU32(chunkSeed, 8, 0x56A089B7);
-                        dst.WriteAt(0, chunkSeed, 0, 12);
+                        WriteU32(chunkSeed, 8, AngelicaPackage.SafeTag2);
+                        dst.WriteAt(0, chunkSeed, 0, HeaderByteLen);
                     }
 
                     dst.Flush();
@@ -740,7 +740,7 @@ namespace Perfect_World_Launcher.Pck
                 byte[] prefix = new byte[DirBakHeaderSize];
                 WriteU32(prefix, 0, DirBakMagic);
                 WriteU32(prefix, 4, DirBakVersion);
-                WriteU32(prefix, 8, hasSecondary ? (uint)1 : (uint)0);
+                WriteU32(prefix, 8, hasSecondary ? 1u : 0u);
                 WriteI64(prefix, 16, oldEntryOffset);
                 WriteI64(prefix, 24, oldLogicalEOF);
                 // oldHeader bytes at [32..44)
@@ -931,7 +931,7 @@ namespace Perfect_World_Launcher.Pck
             if (e.Length == 0) return 0;
             // The stored size is the smaller of the two lengths. A compressed size at least as
             // large as the raw size means the raw bytes were stored.
-            return e.Length > e.CompressedLength ? (long)e.CompressedLength : (long)e.Length;
+            return e.Length > e.CompressedLength ? e.CompressedLength : e.Length;
         }
 
         private static uint WritePayload(SplitWriter dst, byte[] data, bool encrypted, string path, uint offset, bool fileXor)
