@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
+using System.IO.MemoryMappedFiles;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -26,7 +27,7 @@ namespace Perfect_World_Launcher.Pck
             EntrySize = 0x120,
             AlternateEntrySize = null,
             Versions = new[] { 0x20002u, 0x20003u },
-            EntryOffsetFieldOffset = SafeHeaderSize,
+            EntryOffsetFieldOffset = 0x0C,
             FlagsFieldOffset = 0x10,
             DescriptionOffset = 0x14,
             DescriptionLength = 0xFC,
@@ -43,7 +44,7 @@ namespace Perfect_World_Launcher.Pck
             AlternateEntrySize = 0x110,
             Versions = new[] { 0x20002u },
             EntryOffsetFieldOffset = 8,
-            FlagsFieldOffset = SafeHeaderSize,
+            FlagsFieldOffset = 0x0C,
             DescriptionOffset = 0x10,
             DescriptionLength = 0xFC,
             GuardByte1Offset = 0x10C,
@@ -913,14 +914,14 @@ namespace Perfect_World_Launcher.Pck
 
         private sealed class PackagePart : IDisposable
         {
-            private readonly System.IO.MemoryMappedFiles.MemoryMappedFile _mmf;
-            private readonly System.IO.MemoryMappedFiles.MemoryMappedViewAccessor _view;
+            private readonly MemoryMappedFile _mmf;
+            private readonly MemoryMappedViewAccessor _view;
             private readonly FileStream _stream;
             private readonly object _streamLock;
 
             public long Length { get; private set; }
 
-            private PackagePart(System.IO.MemoryMappedFiles.MemoryMappedFile mmf, System.IO.MemoryMappedFiles.MemoryMappedViewAccessor view, long length)
+            private PackagePart(MemoryMappedFile mmf, MemoryMappedViewAccessor view, long length)
             {
                 _mmf = mmf;
                 _view = view;
@@ -938,14 +939,14 @@ namespace Perfect_World_Launcher.Pck
             {
                 long length = new FileInfo(path).Length;
                 FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, false);
-                System.IO.MemoryMappedFiles.MemoryMappedFile mmf = null;
-                System.IO.MemoryMappedFiles.MemoryMappedViewAccessor view = null;
+                MemoryMappedFile mmf = null;
+                MemoryMappedViewAccessor view = null;
                 try
                 {
-                    mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateFromFile(fs, null, 0,
-                        System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read, null,
+                    mmf = MemoryMappedFile.CreateFromFile(fs, null, 0,
+                        MemoryMappedFileAccess.Read, null,
                         HandleInheritability.None, false);
-                    view = mmf.CreateViewAccessor(0, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read);
+                    view = mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
                     return new PackagePart(mmf, view, length);
                 }
                 catch
