@@ -70,7 +70,7 @@ namespace Perfect_World_Launcher.Models
             SetDefaults();
         }
 
-        [System.Runtime.Serialization.OnDeserializing]
+        [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
             // Members missing from an older settings file keep their factory

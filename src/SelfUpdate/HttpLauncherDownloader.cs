@@ -77,9 +77,8 @@ namespace Perfect_World_Launcher.SelfUpdate
 
                     // Force a final UI hit so the bar lands on 100% even when the
                     // throttle window swallowed the last chunk.
-                    var fp = progress;
-                    if (fp != null)
-                        fp.Report(new DownloadProgress
+                    if (progress != null)
+                        progress.Report(new DownloadProgress
                         {
                             TotalBytes = total > 0 ? total : 1,
                             DownloadedBytes = total > 0 ? total : 1,

@@ -76,11 +76,11 @@ namespace Perfect_World_Launcher.Services
         /// <summary>
         /// A single shared client for the whole process, with a 10 s timeout per request.
         /// </summary>
-        static readonly System.Net.Http.HttpClient Http = CreateClient();
+        static readonly HttpClient Http = CreateClient();
 
-        static System.Net.Http.HttpClient CreateClient()
+        static HttpClient CreateClient()
         {
-            var c = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler
+            var c = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
                 AutomaticDecompression = System.Net.DecompressionMethods.GZip |
@@ -117,7 +117,7 @@ namespace Perfect_World_Launcher.Services
                 var parsed = Json.Parse<LauncherContent>(json);
                 // Parse may yield null. A null result is returned but never overwrites the saved
                 // cache.
-                if (parsed != null) Storage.SettingsStore.SaveContentCache(parsed);
+                if (parsed != null) SettingsStore.SaveContentCache(parsed);
                 return parsed;
             }
             catch (Exception)

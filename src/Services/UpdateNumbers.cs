@@ -11,11 +11,11 @@ namespace Perfect_World_Launcher.Services
     /// </summary>
     internal static class UpdateNumbers
     {
-        static readonly System.Net.Http.HttpClient Http = CreateClient();
+        static readonly HttpClient Http = CreateClient();
 
-        static System.Net.Http.HttpClient CreateClient()
+        static HttpClient CreateClient()
         {
-            var c = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler
+            var c = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
                 AutomaticDecompression = System.Net.DecompressionMethods.GZip |

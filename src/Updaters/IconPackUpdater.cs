@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -67,7 +68,7 @@ namespace Perfect_World_Launcher.Updaters
             var c = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
-                AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+                AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             });
             c.Timeout = TimeSpan.FromSeconds(20);
             c.DefaultRequestHeaders.UserAgent.ParseAdd("PerfectWorldLauncher/1.0");
@@ -177,7 +178,7 @@ namespace Perfect_World_Launcher.Updaters
 
             // 6. Write both into the chunk store (ElyPackage/AngelicaPackageWriter
             //    preserve the format)
-            var entries = new System.Collections.Generic.Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase)
+            var entries = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase)
             {
                 { EntryDir + "\\iconlist_guild.txt", txtBytes },
                 { EntryDir + "\\iconlist_guild.dds", ddsBytes },
